@@ -42,17 +42,23 @@ public sealed class SqlServerConnectorTests(SqlServerStandInFixture server)
         Assert.Empty(orders["ContactEmail"].Protections);
         Assert.Equal(2019, orders["OrderDate"].NewestDate?.Year);
 
+        // What the seed calls for, and nothing else: the foreign key, the label on Phone and the
+        // encryption of NationalId keep their findings out.
         var findings = ScoringEngine.Score(profile, RuleSet.Default, new ScoringOptions()).Findings;
-        bool Has(Dimension d, string target) => findings.Any(f => f.Dimension == d && f.Target.Contains(target));
-        Assert.True(Has(Dimension.Structure, "ImportLog"), "no primary key");
-        Assert.True(Has(Dimension.Quality, "ImportLog"), "duplicate rows");
-        Assert.True(Has(Dimension.Sensitivity, "ContactEmail"), "unprotected personal column");
-        Assert.True(findings.Any(f => f.Dimension == Dimension.Sensitivity && f.Target.Contains("Email") && !f.Target.Contains("ContactEmail")), "masking only");
-        Assert.True(Has(Dimension.Sensitivity, "SalesDemo"), "encryption at rest off");
-        Assert.True(Has(Dimension.Freshness, "Orders"), "stale dates");
-        Assert.True(Has(Dimension.Reachability, "NationalId"), "encrypted beyond reach");
-        // The label and the encryption keep these two out.
-        Assert.False(Has(Dimension.Sensitivity, "Phone") || Has(Dimension.Sensitivity, "NationalId"));
+        Assert.Equal(
+        [
+            "High Sensitivity dbo.Customers.Email",
+            "High Sensitivity dbo.Customers.FullName",
+            "High Sensitivity sales.Orders.ContactEmail",
+            "High Structure sales.ImportLog",
+            "Low Reachability dbo.Customers.NationalId",
+            "Medium Freshness sales.ImportLog",
+            "Medium Freshness sales.Orders",
+            "Medium Quality sales.ImportLog",
+            "Medium Sensitivity SalesDemo",
+        ], findings.Select(f => $"{f.Severity} {f.Dimension} {f.Target}").Order(StringComparer.Ordinal));
+        // Both UNMASK grants, database and column level, reach the masking finding.
+        Assert.Contains("auditor, support_agent may unmask", findings.Single(f => f.Target == "dbo.Customers.Email").Message);
     }
 
     [Fact]
