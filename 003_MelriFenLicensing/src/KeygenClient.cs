@@ -109,6 +109,16 @@ public sealed class KeygenClient(HttpClient http, LicensingConfig config)
     public Task DeactivateAsync(string key, string machineId, CancellationToken ct)
         => SendAsync(HttpMethod.Delete, $"machines/{Uri.EscapeDataString(machineId)}", key, null, ct);
 
+    /// <summary>Check out a signed machine file, with its licence included; returns the certificate.</summary>
+    public async Task<string> CheckOutAsync(string key, string machineId, CancellationToken ct)
+    {
+        var response = await SendAsync(HttpMethod.Post,
+            $"machines/{Uri.EscapeDataString(machineId)}/actions/check-out?ttl={config.LicenseFileTtlSeconds}&include=license",
+            key, null, ct);
+        return response?["data"]?["attributes"]?["certificate"]?.GetValue<string>()
+            ?? throw new KeygenException("Check-out returned no license file.");
+    }
+
     private async Task<JsonNode?> SendAsync(HttpMethod method, string path, string? licenseKey, JsonNode? body, CancellationToken ct)
     {
         using var request = new HttpRequestMessage(method, Url(path));

@@ -79,8 +79,8 @@ public sealed partial class LicenseManager
             // A cache-based state means a previous check-out was refused. The app
             // must get a new chance to ask the server so a renewal or machine
             // reset can restore access automatically.
-            || Status.State is LicenseState.UpdatesLapsedForThisVersion
-               or LicenseState.InGracePeriod or LicenseState.Expired);
+            || Status.State is LicenseState.UpdatesExpired
+               or LicenseState.NeedsReconnect or LicenseState.TrialExpired);
 
     /// <summary>
     /// Start a trial: request a key from the trial service, then activate it.
@@ -229,12 +229,9 @@ public sealed partial class LicenseManager
             // suspended.
             Status = new LicenseStatus(
                 LicenseState.LockedOut, Status.Kind,
-                UpdatesCovered: false,
-                Detail: "This license has been suspended.",
-                Recommendation: "Please contact support@vendor.example.",
-                MaxReports: null,
-                null,
-                null,
+                false,
+                "This license has been suspended.",
+                "Please contact support@vendor.example.",
                 MaskedKey: Status.MaskedKey);
         }
         else if (Status.State == LicenseState.NotActivated && _notice is not null)
@@ -248,7 +245,7 @@ public sealed partial class LicenseManager
         // longer be cashed in, so the high-water mark moves forward — but only
         // ever forward. Saved on its own rather than waiting for a check-out:
         // in grace with a failing network there may be none for days.
-        if (recordSeen && _stored.LicenseKey is not null && Status.State != LicenseState.ClockProblem
+        if (recordSeen && _stored.LicenseKey is not null && Status.State != LicenseState.ClockWrong
             && (_stored.LastSeenUtc is not { } seen || now > seen))
         {
             _stored.LastSeenUtc = now;
