@@ -56,6 +56,9 @@ public sealed class LicensingStandIn : IDisposable
         return new LicensingStandIn(app);
     }
 
+    /// <summary>Completes when the process is told to stop (Ctrl+C, SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public void Dispose()
     {
         _app.StopAsync().GetAwaiter().GetResult();

@@ -6,6 +6,5 @@ using MelriFen.Stubs;
 var port = args.Length > 0 ? int.Parse(args[0]) : 0;
 using var server = LicensingStandIn.Start(port);
 Console.WriteLine($"Licensing stand-in on {server.BaseUrl}: point ApiBaseUrl and ServiceBaseUrl here. Ctrl+C stops it.");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-await stop.Task;
+// The host's own lifetime ends it on Ctrl+C or SIGTERM.
+await server.WaitForShutdownAsync();
