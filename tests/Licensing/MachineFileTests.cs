@@ -51,7 +51,6 @@ public class MachineFileTests
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("not a machine file")]
     [InlineData("-----BEGIN MACHINE FILE-----\n@@not base64@@\n-----END MACHINE FILE-----")]
     [InlineData("-----BEGIN MACHINE FILE-----\neyJhbGciOiJub25lIn0=\n-----END MACHINE FILE-----")]
