@@ -61,13 +61,12 @@ public static class ScoringEngine
         var findings = rules.Evaluate(profile).ToList();
         // Points are counted per table, so a large source isn't marked down for its size alone.
         var tables = Math.Max(1, profile.Tables.Count);
-        var steepness = options.Steepness > 0 ? options.Steepness : 1;
 
         var dimensions = Enum.GetValues<Dimension>().Select(d =>
         {
             var mine = findings.Where(f => f.Dimension == d).ToList();
             var points = mine.Sum(f => options.SeverityWeights.GetValueOrDefault(f.Severity)) / tables;
-            var score = (int)Math.Round(100 * Math.Exp(-steepness * points / PointsScale));
+            var score = (int)Math.Round(100 * Math.Exp(-options.Steepness * points / PointsScale));
             return new DimensionScore(d, score, mine.Count);
         }).ToList();
 

@@ -5,14 +5,12 @@ namespace MelriFen.Core.Rules;
 /// <summary>A rule reads a profile and reports what it finds.</summary>
 public sealed class RuleSet(IReadOnlyList<Func<SourceProfile, IEnumerable<Finding>>> rules)
 {
-    public IReadOnlyList<Func<SourceProfile, IEnumerable<Finding>>> Rules { get; } = rules;
-
     /// <summary>One rule per dimension; together they read every fact the connectors record.</summary>
     public static RuleSet Default { get; } = new(
         [DefaultRules.Quality, DefaultRules.Structure, DefaultRules.Meaning,
          DefaultRules.Sensitivity, DefaultRules.Freshness, DefaultRules.Reachability]);
 
-    public IEnumerable<Finding> Evaluate(SourceProfile source) => Rules.SelectMany(r => r(source));
+    public IEnumerable<Finding> Evaluate(SourceProfile source) => rules.SelectMany(r => r(source));
 }
 
 public static class DefaultRules
@@ -118,7 +116,7 @@ public static class DefaultRules
         return letters.Length < 3 || !letters.Any(ch => "aeiou".Contains(ch));
     }
 
-    public static bool LooksPersonal(ColumnProfile c) => c.PersonalValues > 0 || PersonalName.IsMatch(c.Name);
+    private static bool LooksPersonal(ColumnProfile c) => c.PersonalValues > 0 || PersonalName.IsMatch(c.Name);
 
     public static IEnumerable<Finding> Sensitivity(SourceProfile s)
     {
