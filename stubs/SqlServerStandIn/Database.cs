@@ -171,13 +171,10 @@ public sealed partial class Database
             {
                 if (r.FieldCount == 0) continue;
                 var rows = new List<object?[]>();
-                Column[]? cols = null;
-                for (bool more; ; rows.Add(Enumerable.Range(0, r.FieldCount).Select(i => r.IsDBNull(i) ? null : r.GetValue(i)).ToArray()))
-                {
-                    more = r.Read();
-                    cols ??= Enumerable.Range(0, r.FieldCount).Select(i => new Column(r.GetName(i), KindOf(r, i))).ToArray();
-                    if (!more) break;
-                }
+                bool more = r.Read();
+                var cols = Enumerable.Range(0, r.FieldCount).Select(i => new Column(r.GetName(i), KindOf(r, i))).ToArray();
+                for (; more; more = r.Read())
+                    rows.Add(Enumerable.Range(0, r.FieldCount).Select(i => r.IsDBNull(i) ? null : r.GetValue(i)).ToArray());
                 results.Add(new Result(cols, rows, rows.Count));
             } while (r.NextResult());
             return results.Count > 0 ? results : [new Result([], [], r.RecordsAffected)];

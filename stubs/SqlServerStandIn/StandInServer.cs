@@ -1,6 +1,7 @@
 // SQL Server stand-in: SQL Server can't be had here, so this speaks enough TDS 7.4 for Microsoft.Data.SqlClient
 // (pre-login with TLS 1.2, a SQL login, SQL batches, sp_executesql with parameters, result sets, errors as SQL
 // errors) and hands the SQL to SQLite (see Database). Each seed file (*.sql) in the seed folder is one database.
+using System.Globalization;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -151,11 +152,19 @@ public sealed class StandInServer : IDisposable
         }
         at += 6;
         var args = new List<KeyValuePair<string, object?>>();
-        while (at < p.Length)
+        try
         {
-            var name = Encoding.Unicode.GetString(p, at + 1, p[at] * 2);
-            at += 2 + p[at] * 2;   // name, status flags
-            args.Add(new(name, Value(p, ref at)));
+            while (at < p.Length)
+            {
+                var name = Encoding.Unicode.GetString(p, at + 1, p[at] * 2);
+                at += 2 + p[at] * 2;   // name, status flags
+                args.Add(new(name, Value(p, ref at)));
+            }
+        }
+        catch (NotSupportedException e)
+        {
+            reply.Error(16, 8016, e.Message, 0xFE);
+            return;
         }
         Results(db, (string)args[0].Value!, args.Skip(2), reply, 0xFF);
     }
@@ -171,7 +180,8 @@ public sealed class StandInServer : IDisposable
                 var r = results[i];
                 if (r.Columns.Length > 0) body.Columns(r.Columns);
                 foreach (var row in r.Rows) body.Row(r.Columns, row);
-                body.Done(done, (ushort)(0x10 | (i < results.Count - 1 || done == 0xFF ? 1 : 0)), 0xC1, r.Affected);
+                // SqlClient counts rows affected only for a command other than SELECT (0xC1).
+                body.Done(done, (ushort)(0x10 | (i < results.Count - 1 || done == 0xFF ? 1 : 0)), (ushort)(r.Columns.Length > 0 ? 0xC1 : 0), r.Affected);
             }
             if (done == 0xFF)
             {
@@ -181,7 +191,7 @@ public sealed class StandInServer : IDisposable
             }
             reply.W.Write(body.ToArray());
         }
-        catch (Exception e) when (e is SqliteException or FormatException or InvalidCastException or OverflowException or NotSupportedException)
+        catch (Exception e) when (e is SqliteException or FormatException or InvalidCastException or OverflowException)
         {
             reply.Error(16, e.Message.Contains("no such table") ? 208 : 102, e.Message, done == 0xFF ? (byte)0xFE : (byte)0xFD);
         }
@@ -198,8 +208,8 @@ public sealed class StandInServer : IDisposable
                 at += 2 + n;
                 if (n == 0) return null;
                 var v = p.AsSpan(at - n, n);
-                return type == 0x6D ? (n == 4 ? BitConverter.ToSingle(v) : BitConverter.ToDouble(v))
-                    : n switch { 1 => v[0], 2 => BitConverter.ToInt16(v), 4 => BitConverter.ToInt32(v), _ => BitConverter.ToInt64(v) };
+                if (type == 0x6D) return n == 4 ? BitConverter.ToSingle(v) : BitConverter.ToDouble(v);
+                return n switch { 1 => v[0], 2 => BitConverter.ToInt16(v), 4 => BitConverter.ToInt32(v), _ => BitConverter.ToInt64(v) };
             case 0xE7 or 0xEF or 0xA7 or 0xAF:
                 var encoding = type is 0xE7 or 0xEF ? Encoding.Unicode : Encoding.Latin1;
                 bool plp = U16(p, at) == 0xFFFF;
@@ -227,12 +237,21 @@ public sealed class StandInServer : IDisposable
                 long time = 0, days = 0;
                 for (int i = size - 4; i >= 0; i--) time = time << 8 | p[at - size + i];
                 for (int i = 2; i >= 0; i--) days = days << 8 | p[at - 3 + i];
-                return new DateTime(days * TimeSpan.TicksPerDay + time * (long)Math.Pow(10, 7 - scale)).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF");
+                return Date(new DateTime(days * TimeSpan.TicksPerDay + time * (long)Math.Pow(10, 7 - scale)));
+            case 0x6F:
+                // datetime: days since 1900 and 1/300 s; smalldatetime: days since 1900 and minutes.
+                int w = p[at + 1];
+                at += 2 + w;
+                if (w == 0) return null;
+                var day = new DateTime(1900, 1, 1);
+                return Date(w == 4 ? day.AddDays(U16(p, at - 4)).AddMinutes(U16(p, at - 2))
+                    : day.AddDays(BitConverter.ToInt32(p, at - 8)).AddMilliseconds(U32(p, at - 4) * 10 / 3.0));
             default:
                 throw new NotSupportedException($"The stand-in doesn't take parameters of TDS type 0x{type:X2}.");
         }
     }
 
+    private static string Date(DateTime d) => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture);
     private static int U16(byte[] p, int at) => p[at] | p[at + 1] << 8;
     private static uint U32(byte[] p, int at) => BitConverter.ToUInt32(p, at);
 
