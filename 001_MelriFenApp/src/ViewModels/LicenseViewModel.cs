@@ -48,12 +48,12 @@ public partial class LicenseViewModel : ObservableObject
     private void Refresh()
     {
         var status = _manager.Status;
-        Headline = status.State == LicenseState.NotRegistered ? "Activate MelriFen" : status.Headline;
-        Detail = status.State == LicenseState.NotRegistered
+        Headline = status.State == LicenseState.NotActivated ? "Activate MelriFen" : status.Headline;
+        Detail = status.State == LicenseState.NotActivated
             ? status.Detail ?? "Start a free 14-day trial, or enter the license key from your purchase email."
             : status.Detail;
         IsLicensed = status.CanScan;
-        ShowTrial = status.State is LicenseState.NotRegistered or LicenseState.TrialExpired;
+        ShowTrial = status.State is LicenseState.NotActivated or LicenseState.TrialExpired;
     }
 
     [RelayCommand]

@@ -239,9 +239,9 @@ public partial class ResultsViewModel : ObservableObject
     {
         Dimension.Quality => "Completeness, duplicates and consistency",
         Dimension.Structure => "Keys, relationships and table design",
-        Dimension.Semantics => "Whether names explain the data",
+        Dimension.Meaning => "Whether names explain the data",
         Dimension.Sensitivity => "Exposure of personal or regulated data",
-        Dimension.Hygiene => "Empty, stale or abandoned objects",
+        Dimension.Freshness => "Empty, stale or abandoned objects",
         _ => "Whether tools can read the data"
     };
 }
