@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
+using MelriFen.App.Services;
 using MelriFen.App.ViewModels;
 
 namespace MelriFen.App.Views;
@@ -12,7 +13,14 @@ namespace MelriFen.App.Views;
 /// </summary>
 public partial class ReportView : UserControl
 {
-    public ReportView() => InitializeComponent();
+    public ReportView()
+    {
+        InitializeComponent();
+        // Beside the program the browser's profile folder may not be writable (Program Files), so
+        // it lives with the app's data. The page's browser process ends with the page.
+        Browser.CreationProperties = new() { UserDataFolder = Path.Combine(AppPaths.DataFolder, "WebView2") };
+        Unloaded += (_, _) => Browser.Dispose();
+    }
 
     private ReportViewModel ViewModel => (ReportViewModel)DataContext;
 
