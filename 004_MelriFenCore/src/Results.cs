@@ -11,7 +11,8 @@ public sealed record DimensionScore(Dimension Dimension, int Score, int FindingC
 /// <summary>A scored scan: what the reports and the results page show.</summary>
 public sealed class ScanResult
 {
-    public SourceProfile Source { get; set; } = new();
+    /// <summary>Null only in a JSON file that isn't a scan manifest.</summary>
+    public SourceProfile Source { get; set; } = null!;
     public DateTimeOffset ScannedAtUtc { get; set; }
     public int OverallScore { get; set; }
     public string Rating { get; set; } = "";

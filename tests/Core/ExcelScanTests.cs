@@ -96,12 +96,4 @@ public sealed class ExcelScanTests : IDisposable
         Assert.Equal(4, back.Source.Tables.Single(t => t.Name == "Contacts").Columns[1].PersonalValues);
         Assert.True(back.IsTrial);
     }
-
-    [Fact]
-    public void Manifest_ReadGivesNullForOtherJson()
-    {
-        var path = Path.Combine(_dir, "other.json");
-        File.WriteAllText(path, "{\"SampleSize\": 10}");
-        Assert.Null(JsonManifestWriter.Read(path));
-    }
 }

@@ -19,18 +19,10 @@ public static class JsonManifestWriter
     public static void Write(ScanResult result, string path) =>
         File.WriteAllText(path, JsonSerializer.Serialize(result, Json));
 
-    /// <summary>Null for JSON that isn't a scan manifest (no Source object); throws on a file that isn't JSON.</summary>
-    public static ScanResult? Read(string path)
-    {
-        using var doc = JsonDocument.Parse(File.ReadAllText(path));
-        var root = doc.RootElement;
-        // ScanResult starts with an empty Source, so its absence is checked here, before that default fills it in.
-        if (root.ValueKind != JsonValueKind.Object
-            || !root.TryGetProperty(nameof(ScanResult.Source), out var source)
-            || source.ValueKind != JsonValueKind.Object)
-        {
-            return null;
-        }
-        return root.Deserialize<ScanResult>(Json);
-    }
+    /// <summary>
+    /// Null for a file holding JSON null; other JSON that isn't a manifest reads with no Source,
+    /// which ReportStore skips. Throws on a file that isn't JSON.
+    /// </summary>
+    public static ScanResult? Read(string path) =>
+        JsonSerializer.Deserialize<ScanResult>(File.ReadAllText(path), Json);
 }
