@@ -17,12 +17,12 @@ public partial class AboutWindow : Window
         CopyrightText.Text = (assembly.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright
             ?? "© Norbedex Analytics") + ". All rights reserved.";
 
-        WebsiteText.Text = "https://scanner-vendor.example";
-        WebsiteLink.NavigateUri = new Uri("https://scanner-vendor.example");
-        SupportText.Text = "support@scanner-vendor.example";
+        WebsiteText.Text = Services.AppInfo.Website;
+        WebsiteLink.NavigateUri = new Uri(Services.AppInfo.Website);
+        SupportText.Text = Services.AppInfo.SupportEmail;
         // The displayed version text becomes the mail subject, so it must stay URL-safe; "Unknown"
         // or "2.4.1" need no escaping.
-        SupportLink.NavigateUri = new Uri("mailto:support@scanner-vendor.example"
+        SupportLink.NavigateUri = new Uri("mailto:" + Services.AppInfo.SupportEmail
                                     + "?subject=Norbedex%20Scanner%20" + VersionText.Text);
 
         // Truthful description of this machine's license, if it has one.
