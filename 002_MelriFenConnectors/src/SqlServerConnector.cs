@@ -137,7 +137,8 @@ public sealed class SqlServerConnector(string connectionString) : ISourceConnect
             }
             else if (Int(r, 1) == 1 && tables.TryGetValue(Int(r, 2), out var tp))
             {
-                foreach (var column in Int(r, 3) == 0 ? tp.Columns : columns.Where(c => c.Key == (Int(r, 2), Int(r, 3))).Select(c => c.Value))
+                foreach (var column in Int(r, 3) == 0 ? tp.Columns
+                         : columns.TryGetValue((Int(r, 2), Int(r, 3)), out var one) ? [one] : [])
                 {
                     column.UnmaskPrincipals.Add(principal);
                 }
