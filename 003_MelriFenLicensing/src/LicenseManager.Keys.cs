@@ -87,7 +87,9 @@ public sealed partial class LicenseManager
             catch (KeygenException e) when (e.Code is { } code && (code.Contains("SUSPENDED") || code.Contains("BANNED")))
             {
                 // Kept in the store so the lock survives a restart while the cached file still verifies.
+                // The server did answer, so the check is recorded as on a verified check-out.
                 _stored.ServerBlockedCode = code;
+                _stored.LastOnlineCheckUtc = _stored.LastSeenUtc = _clock();
                 _store.Save(_stored);
                 Evaluate(recordSeen: false);
                 return;

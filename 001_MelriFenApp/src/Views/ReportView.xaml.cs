@@ -20,31 +20,40 @@ public partial class ReportView : UserControl
         // it lives with the app's data. The page's browser process ends with the page.
         Browser.CreationProperties = new() { UserDataFolder = Path.Combine(AppPaths.DataFolder, "WebView2") };
         Unloaded += (_, _) => Browser.Dispose();
+        // Set once rather than bound: a page being left loses its DataContext, and a binding would
+        // then push null into Source, which WebView2 refuses.
+        DataContextChanged += (_, e) =>
+        {
+            if (e.NewValue is ReportViewModel viewModel) Browser.Source = new Uri(viewModel.HtmlPath);
+        };
     }
 
     private ReportViewModel ViewModel => (ReportViewModel)DataContext;
 
     private async void OnPrint(object sender, RoutedEventArgs e)
     {
+        // Taken before the await: if the user leaves the page meanwhile, DataContext is null.
+        var viewModel = ViewModel;
         try
         {
             await Browser.EnsureCoreWebView2Async();
             Browser.CoreWebView2.ShowPrintUI();
-            Report("Choose a printer in the print dialog.", error: false);
+            Report(viewModel, "Choose a printer in the print dialog.", error: false);
         }
         catch (Exception ex)
         {
-            Report("The report couldn't be printed. " + ex.Message, error: true);
+            Report(viewModel, "The report couldn't be printed. " + ex.Message, error: true);
         }
     }
 
     private async void OnSaveAsPdf(object sender, RoutedEventArgs e)
     {
+        var viewModel = ViewModel;
         var dialog = new SaveFileDialog
         {
             Title = "Save the report as PDF",
-            FileName = ViewModel.SuggestedPdfName,
-            InitialDirectory = Path.GetDirectoryName(ViewModel.HtmlPath) ?? "",
+            FileName = viewModel.SuggestedPdfName,
+            InitialDirectory = Path.GetDirectoryName(viewModel.HtmlPath) ?? "",
             Filter = "PDF files (*.pdf)|*.pdf",
             DefaultExt = ".pdf",
         };
@@ -55,19 +64,19 @@ public partial class ReportView : UserControl
             await Browser.EnsureCoreWebView2Async();
             // PrintToPdfAsync reports failure as false rather than throwing.
             if (await Browser.CoreWebView2.PrintToPdfAsync(dialog.FileName))
-                Report("Saved " + dialog.FileName + ".", error: false);
+                Report(viewModel, "Saved " + dialog.FileName + ".", error: false);
             else
-                Report("The PDF couldn't be saved to " + dialog.FileName + ".", error: true);
+                Report(viewModel, "The PDF couldn't be saved to " + dialog.FileName + ".", error: true);
         }
         catch (Exception ex)
         {
-            Report("The PDF couldn't be saved. " + ex.Message, error: true);
+            Report(viewModel, "The PDF couldn't be saved. " + ex.Message, error: true);
         }
     }
 
-    private void Report(string text, bool error)
+    private static void Report(ReportViewModel viewModel, string text, bool error)
     {
-        ViewModel.Status = text;
-        ViewModel.StatusIsError = error;
+        viewModel.Status = text;
+        viewModel.StatusIsError = error;
     }
 }
