@@ -174,7 +174,7 @@ public sealed partial class Database
                 bool more = r.Read();
                 var cols = Enumerable.Range(0, r.FieldCount).Select(i => new Column(r.GetName(i), KindOf(r, i))).ToArray();
                 for (; more; more = r.Read())
-                    rows.Add(Enumerable.Range(0, r.FieldCount).Select(i => r.IsDBNull(i) ? null : r.GetValue(i)).ToArray());
+                    rows.Add(Values(r));
                 results.Add(new Result(cols, rows, rows.Count));
             } while (r.NextResult());
             return results.Count > 0 ? results : [new Result([], [], r.RecordsAffected)];
@@ -198,6 +198,9 @@ public sealed partial class Database
         };
     }
 
+    private static object?[] Values(SqliteDataReader r) =>
+        Enumerable.Range(0, r.FieldCount).Select(i => r.IsDBNull(i) ? null : r.GetValue(i)).ToArray();
+
     private void Run(string sql, params object?[] args) => Rows(sql, args);
 
     private List<object?[]> Rows(string sql, params object?[] args)
@@ -208,7 +211,7 @@ public sealed partial class Database
         using var r = cmd.ExecuteReader();
         var rows = new List<object?[]>();
         do
-            while (r.Read()) rows.Add(Enumerable.Range(0, r.FieldCount).Select(i => r.IsDBNull(i) ? null : r.GetValue(i)).ToArray());
+            while (r.Read()) rows.Add(Values(r));
         while (r.NextResult());
         return rows;
     }
