@@ -20,8 +20,8 @@ public partial class ScanViewModel : ObservableObject
         _settings = settings;
         _onCompleted = onCompleted;
 
-        _server = "";
-        _database = "";
+        _server = settings.LastServer;
+        _database = settings.LastDatabase;
         // The two flags start as opposites so exactly one authentication option is selected.
         _useWindowsAuth = settings.UseWindowsAuth;
         _useSqlAuth = !settings.UseWindowsAuth;
@@ -359,8 +359,8 @@ public partial class ScanViewModel : ObservableObject
     /// <summary>Remembers host details and folder, but never the SQL password.</summary>
     private void RememberChoices()
     {
-        _settings.LastServer = "";
-        _settings.LastDatabase = "";
+        _settings.LastServer = Server.Trim();
+        _settings.LastDatabase = Database.Trim();
         _settings.UseWindowsAuth = UseWindowsAuth;
         _settings.TrustCertificate = TrustCertificate;
         _settings.AccessProvider = AccessProvider;
