@@ -5,7 +5,7 @@ using MelriFen.Core;
 
 namespace MelriFen.Tests.App;
 
-/// <summary>The app's services (linked from 001) on a real workbook and real settings files.</summary>
+/// <summary>The app's services (linked from MelriFen.App) on a real workbook and real settings files.</summary>
 public class AppServicesTests
 {
     // AppPaths fixes its folders from the user's profile on first use; pointing the profile at a
