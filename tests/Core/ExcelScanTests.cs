@@ -6,7 +6,7 @@ using MelriFen.Reporting;
 
 namespace MelriFen.Tests.Core;
 
-// Job 1 below the window: a workbook through ExcelConnector, the scoring engine and both writers.
+// A workbook through ExcelConnector, the scoring engine and both writers.
 public sealed class ExcelScanTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("melrifen-core-").FullName;

@@ -81,8 +81,8 @@ public partial class ScoreDial : System.Windows.Controls.UserControl
     private void Draw(double value)
     {
         // Clamped so a Score outside 0–100 never overdraws the ring; 50 gives a 135-degree sweep.
-        value = System.Math.Clamp(value, 0, 100);
-        ScoreText.Text = System.Math.Round(value).ToString("0");
+        value = Math.Clamp(value, 0, 100);
+        ScoreText.Text = Math.Round(value).ToString("0");
         // Below half a point the arc would have coincident start and end points, so no arc is
         // drawn and only the faded track shows.
         ArcPath.Data = value < 0.5 ? Geometry.Empty : BuildArc(FullSweep * value / 100);
@@ -92,8 +92,8 @@ public partial class ScoreDial : System.Windows.Controls.UserControl
     {
         Point PointAt(double degrees)
         {
-            double r = degrees * System.Math.PI / 180;
-            return new Point(Center + Radius * System.Math.Cos(r), Center + Radius * System.Math.Sin(r));
+            double r = degrees * Math.PI / 180;
+            return new Point(Center + Radius * Math.Cos(r), Center + Radius * Math.Sin(r));
         }
 
         var figure = new PathFigure

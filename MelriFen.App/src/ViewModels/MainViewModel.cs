@@ -74,10 +74,9 @@ public partial class MainViewModel : ObservableObject
     private void ShowReport(ResultsViewModel results)
     {
         // The lambda keeps this results page so the report's back action can return to it.
-        var previous = results;
         CurrentPage = new ReportViewModel(
             results.HtmlPath, results.Title,
-            () => CurrentPage = previous);
+            () => CurrentPage = results);
     }
 
     partial void OnSelectedNavIndexChanged(int value)

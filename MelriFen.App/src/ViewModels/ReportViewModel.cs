@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace MelriFen.App.ViewModels;
 
-public sealed record DimensionRow (string Name, string Description, int Score, int FindingCount)
+public sealed record DimensionRow(string Name, string Description, int Score, int FindingCount)
 {
     /// <summary>
     /// Only a count of exactly one stays singular: 1 gives "1 finding.", while 0 gives "0
@@ -15,16 +15,16 @@ public sealed record DimensionRow (string Name, string Description, int Score, i
     public string Tooltip => $"{Description}. {FindingCount} finding{(FindingCount == 1 ? "" : "s")}.";
 }
 
-public sealed record TableRow (string Name, long Rows, int Columns, string Key, int Sampled, string Problem);
+public sealed record TableRow(string Name, long Rows, int Columns, string Key, int Sampled, string? Problem);
 
-public sealed record ProtectionRow (string Column, string Protection, string Strength, string WhoCanSee);
+public sealed record ProtectionRow(string Column, string Protection, string Strength, string WhoCanSee);
 
 public partial class ReportViewModel : ObservableObject
 {
     private readonly Action _back;
 
-    [ObservablePropertyAttribute] private string _status = "Print sends the report to any printer. Save as PDF creates a file you can email or archive.";
-    [ObservablePropertyAttribute] private bool _statusIsError;
+    [ObservableProperty] private string _status = "Print sends the report to any printer. Save as PDF creates a file you can email or archive.";
+    [ObservableProperty] private bool _statusIsError;
 
     public ReportViewModel(string htmlPath, string title, Action back)
     {
@@ -40,10 +40,10 @@ public partial class ReportViewModel : ObservableObject
     /// </summary>
     public string SuggestedPdfName => Path.GetFileNameWithoutExtension(HtmlPath) + ".pdf";
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void Back() => _back();
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void OpenInBrowser()
     {
         // Shell execute makes the OS open the HTML file in the default browser instead of running

@@ -51,11 +51,7 @@ public partial class ScanViewModel : ObservableObject
     [ObservableProperty] private bool _trustCertificate = true;
 
     /// <summary>Never remembered between launches.</summary>
-    public string Password
-    {
-        get;
-        set;
-    } = "";
+    public string Password { get; set; } = "";
 
     /// <summary>Databases found on the server once Load databases has been pressed.</summary>
     public ObservableCollection<string> Databases { get; } = new();
@@ -201,11 +197,9 @@ public partial class ScanViewModel : ObservableObject
 
         // Opens at the current folder if it exists, else the default reports folder, else
         // Documents.
-        var start = Directory.Exists(OutputFolder) ? OutputFolder
+        dialog.InitialDirectory = Directory.Exists(OutputFolder) ? OutputFolder
                   : Directory.Exists(AppPaths.DefaultReportsFolder) ? AppPaths.DefaultReportsFolder
                   : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-
-        dialog.InitialDirectory = start;
 
         if (dialog.ShowDialog() == true)
         {

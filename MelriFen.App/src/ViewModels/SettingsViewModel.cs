@@ -77,7 +77,7 @@ public partial class SettingsViewModel : ObservableObject
     }
 
     /// <summary>Asks the shell to open the license manager.</summary>
-    public event System.EventHandler? LicenseDialogRequested;
+    public event EventHandler? LicenseDialogRequested;
 
     [ObservableProperty] private string _licenseHeadline = "";
     [ObservableProperty] private string? _licenseDetail;
@@ -93,7 +93,7 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private string? _licenseMessage;
 
     [RelayCommand]
-    private void ManageLicense() => LicenseDialogRequested?.Invoke(this, System.EventArgs.Empty);
+    private void ManageLicense() => LicenseDialogRequested?.Invoke(this, EventArgs.Empty);
 
     /// <summary>
     /// Checks with the server now. Without a license on this computer there's nothing to check,
@@ -124,7 +124,7 @@ public partial class SettingsViewModel : ObservableObject
                 ? "License checked."
                 : "Couldn't reach the license server. Your license keeps working; try again when you're online.";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             LicenseMessage = "The license couldn't be checked: " + ex.Message;
         }
@@ -162,7 +162,7 @@ public partial class SettingsViewModel : ObservableObject
         {
             LicenseMessage = ex.Message;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             LicenseMessage = "Something went wrong: " + ex.Message;
         }
@@ -185,8 +185,7 @@ public partial class SettingsViewModel : ObservableObject
         // path.
         OutputFolder = _settings.RememberOutputFolder ? _settings.OutputFolder : "";
 
-        var scoring = ScoringStore.Load();
-        Apply(scoring);
+        Apply(ScoringStore.Load());
         Message = null;
     }
 
@@ -220,7 +219,7 @@ public partial class SettingsViewModel : ObservableObject
                 ? OutputFolder
                 : Directory.Exists(AppPaths.DefaultReportsFolder)
                     ? AppPaths.DefaultReportsFolder
-                    : System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments),
+                    : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
         };
         if (dialog.ShowDialog() == true)
         {
@@ -281,7 +280,7 @@ public partial class SettingsViewModel : ObservableObject
 
             Show("Settings saved. They apply to your next scan.", error: false);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Show("Settings couldn't be saved. " + ex.Message, error: true);
         }
