@@ -34,8 +34,8 @@ public partial class LicenseViewModel : ObservableObject
     public LicenseViewModel(AppSettings settings)
     {
         _settings = settings;
-        // Any stored version below 1 means the agreement has not been accepted yet.
-        NeedsEula = settings.AcceptedEulaVersion < 1;
+        // Any stored version below the current one means this agreement has not been accepted yet.
+        NeedsEula = settings.AcceptedEulaVersion < AppLicensing.CurrentEulaVersion;
         Refresh();
     }
 
@@ -164,7 +164,7 @@ public partial class LicenseViewModel : ObservableObject
     {
         if (!NeedsEula)
             return;
-        _settings.AcceptedEulaVersion = 1;
+        _settings.AcceptedEulaVersion = AppLicensing.CurrentEulaVersion;
         // A failed save is ignored; acceptance still counts for this session because NeedsEula is
         // cleared below.
         try { _settings.Save(); } catch (Exception) { }
