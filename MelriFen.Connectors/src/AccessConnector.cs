@@ -35,8 +35,8 @@ public sealed class AccessConnector(string filePath, string provider = "Microsof
         options.Progress?.Report("Opening the Access database");
         // Mode=Read opens the connection read-only, so profiling cannot change the database. The
         // builder quotes a path that holds a semicolon.
-        var connectionString = new OleDbConnectionStringBuilder { Provider = _provider, DataSource = _filePath, ["Mode"] = "Read" };
-        using var conn = new OleDbConnection(connectionString.ConnectionString);
+        var builder = new OleDbConnectionStringBuilder { Provider = _provider, DataSource = _filePath, ["Mode"] = "Read" };
+        using var conn = new OleDbConnection(builder.ConnectionString);
         conn.Open();
 
         var profile = new SourceProfile
