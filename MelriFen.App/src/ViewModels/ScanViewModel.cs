@@ -198,8 +198,8 @@ public partial class ScanViewModel : ObservableObject
         // Opens at the current folder if it exists, else the default reports folder, else
         // Documents.
         dialog.InitialDirectory = Directory.Exists(OutputFolder) ? OutputFolder
-                  : Directory.Exists(AppPaths.DefaultReportsFolder) ? AppPaths.DefaultReportsFolder
-                  : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            : Directory.Exists(AppPaths.DefaultReportsFolder) ? AppPaths.DefaultReportsFolder
+            : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 
         if (dialog.ShowDialog() == true)
         {
